@@ -69,7 +69,14 @@ namespace CartoVistaViewer
 
             this.txtBoxURL.Text = "http://localhost:" + this.HTTPMapServer.Port.ToString() + "/" + openPage;
 
-            System.Diagnostics.Process.Start(this.txtBoxURL.Text);
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                System.Diagnostics.Process.Start("xdg-open", this.txtBoxURL.Text);
+            }
+            else
+            {
+                System.Diagnostics.Process.Start(this.txtBoxURL.Text);
+            }
 
             this.openButton.Enabled = false;
             this.endButton.Enabled = true;
