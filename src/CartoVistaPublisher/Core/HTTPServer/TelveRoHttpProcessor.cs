@@ -304,7 +304,7 @@ namespace CartoVistaPublisher.Core.HTTPServer
                     }
                 }
 
-                string dbPath = "TileSets\\" + tileSetName + "\\" + tileSetName + ".db3";
+                string dbPath = Path.Combine("TileSets", tileSetName ?? string.Empty, tileSetName + ".db3");
 
                 byte[] result = null;
 
@@ -350,7 +350,7 @@ namespace CartoVistaPublisher.Core.HTTPServer
                             {
                                 if (rdr.Read())
                                 {
-                                    result = ((byte[])rdr[0]);
+                                    result = rdr[0] as byte[];
                                 }
                                 else
                                 {
