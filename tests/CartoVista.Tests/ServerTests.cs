@@ -79,7 +79,7 @@ namespace CartoVista.Tests
         }
 
         [Fact]
-        public void PostReadsTheBodyAndAnswers501()
+        public void PostWithABodyAnswers501()
         {
             Http answer = Http.Send(server.Port, "POST /data HTTP/1.0\r\nContent-Length: 5\r\n\r\nhello");
             Assert.StartsWith("HTTP/1.0 501 Not Supported", answer.Head);
