@@ -2,6 +2,10 @@ using System;
 using System.Data.SQLite;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using CartoVistaPublisher.Core.HTTPServer;
 using Xunit;
 
@@ -38,6 +42,16 @@ namespace CartoVista.Tests
             Assert.Equal("<html>map</html>", page.Text);
 
             Assert.StartsWith("HTTP/1.0 404", Http.Get(server.Port, "/missing.js").Head);
+
+            // Other hosts, which come in through this machine's network addresses, are not answered.
+            foreach (IPAddress address in NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
+                .Select(a => a.Address).Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)))
+            {
+                using (TcpClient client = new TcpClient())
+                {
+                    Assert.Throws<SocketException>(() => client.Connect(address, server.Port));
+                }
+            }
         }
 
         [Theory]

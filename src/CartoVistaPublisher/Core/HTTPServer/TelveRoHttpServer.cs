@@ -49,7 +49,7 @@ namespace CartoVistaPublisher.Core.HTTPServer
 
         private void listen()
         {
-            this.listener = new TcpListener(IPAddress.Any, Port);
+            this.listener = new TcpListener(IPAddress.Loopback, Port);
 
             try
             {
