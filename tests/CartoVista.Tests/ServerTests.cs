@@ -29,6 +29,7 @@ namespace CartoVista.Tests
         {
             server.End();
             Directory.Delete(root, true);
+            File.Delete(root + ".txt");
         }
 
         [Fact]
@@ -42,6 +43,10 @@ namespace CartoVista.Tests
             Assert.Equal("<html>map</html>", page.Text);
 
             Assert.StartsWith("HTTP/1.0 404", Http.Get(server.Port, "/missing.js").Head);
+
+            // A file beside the server root is not served.
+            File.WriteAllText(root + ".txt", "outside");
+            Assert.StartsWith("HTTP/1.0 404", Http.Get(server.Port, "/../" + Path.GetFileName(root) + ".txt").Head);
 
             // Other hosts, which come in through this machine's network addresses, are not answered.
             foreach (IPAddress address in NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
@@ -83,9 +88,12 @@ namespace CartoVista.Tests
         [Theory]
         [InlineData("/GetTile.aspx?t=Rivers&z=1&x=2&y=3", "Path to tile sets not valid")]
         [InlineData("/GetTile.aspx?t=Roads&z=9&x=2&y=3", "Unable to find tile")]
+        [InlineData("/GetTile.aspx?t=../TileSets&z=1&x=2&y=3", "Path to tile sets not valid")]
         public void GetTileAnswers500ForAMissingTileSetOrTile(string url, string message)
         {
             MakeTileSet();
+            // The name ../TileSets leads to this copy, outside the TileSets folder.
+            File.Copy(Path.Combine(root, "TileSets", "Roads", "Roads.db3"), Path.Combine(root, "TileSets.db3"));
 
             Http answer = Http.Get(server.Port, url);
             Assert.StartsWith("HTTP/1.0 500", answer.Head);

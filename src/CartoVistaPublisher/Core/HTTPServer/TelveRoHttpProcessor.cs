@@ -156,7 +156,7 @@ namespace CartoVistaPublisher.Core.HTTPServer
                     {
                         SimpleProcessASPX(rootPath, outputStream);
                     }
-                    else if (File.Exists(filePath))
+                    else if (File.Exists(filePath) && IsInFolder(filePath, ServerRoot))
                     {
                         outputStream.WriteLine("HTTP/1.0 200 OK");
                         outputStream.WriteLine("Content-Type: " + MimeType(filePath));
@@ -262,6 +262,13 @@ namespace CartoVistaPublisher.Core.HTTPServer
             return "text/plain";
         }
 
+        // True where the path, with its ".." segments resolved, lies inside the folder.
+        private static bool IsInFolder(string path, string folder)
+        {
+            string fullFolder = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path).StartsWith(fullFolder, StringComparison.Ordinal);
+        }
+
         public string GetQueryStringValueFromRawUrl(string url, string queryStringKey)
         {
             try
@@ -316,7 +323,7 @@ namespace CartoVistaPublisher.Core.HTTPServer
 
                     dbPath = Path.Combine(ServerRoot, dbPath);
 
-                    if (!File.Exists(dbPath))
+                    if (!File.Exists(dbPath) || !IsInFolder(dbPath, Path.Combine(ServerRoot, "TileSets")))
                     {
                         outputStream.WriteLine("HTTP/1.0 500");
                         outputStream.WriteLine("Content-Type: text/html");
