@@ -69,6 +69,13 @@ namespace CartoVistaPublisher.Core.HTTPServer
                         {
                             handlePOSTRequest(outputStream, rawIn);
                         }
+                        else
+                        {
+                            outputStream.WriteLine("HTTP/1.0 501 Not Supported");
+                            outputStream.WriteLine("Content-Type: text/plain");
+                            outputStream.WriteLine("Connection: close");
+                            outputStream.WriteLine("");
+                        }
                         outputStream.Flush();
                     }
                 }
