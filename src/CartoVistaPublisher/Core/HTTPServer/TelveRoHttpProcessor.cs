@@ -52,8 +52,7 @@ namespace CartoVistaPublisher.Core.HTTPServer
             // "processed" view of the world, and we want the data raw after the headers
             try
             {
-                BufferedStream bs = new BufferedStream(Socket.GetStream());
-                Stream rawIn = bs;
+                Stream rawIn = new BufferedStream(Socket.GetStream());
                 try
                 {
                     using (StreamWriter outputStream = new StreamWriter(new BufferedStream(Socket.GetStream())))
